@@ -1,0 +1,8 @@
+namespace Roguethief;
+
+
+public enum VisibilityLevel{
+	InShadow,
+	BarelyVisible,
+	Visible,
+}

@@ -1,0 +1,8 @@
+using Godot;
+
+namespace Roguethief;
+
+public partial class Worldspawn : StaticBody3D{
+	[Export]
+	public Godot.Collections.Dictionary properties;
+}
