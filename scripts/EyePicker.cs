@@ -48,7 +48,7 @@ public partial class EyePicker : Node3D
             ).Length();
 
             if (collider is ItemThrowable item
-                && item.State == ItemThrowable.ThrowState.Rest
+                && item.State == ItemThrowable.ThrowState.Static
                 && distXZ < HoverDistanceXZ)
             {
                 HoveredItem = item;

@@ -33,16 +33,15 @@ public partial class ShadowRaycaster : RayCast3D
 				Vector3 lightEmissionDir = spotLight.GlobalBasis * Vector3.Forward;
 				Vector3 playerDir = GlobalPosition - spotLight.GlobalPosition;
 				float distance = playerDir.Length();
-				float coneRad = Mathf.DegToRad(spotLight.SpotAngle);
+				float coneCos = Mathf.Cos(Mathf.DegToRad(spotLight.SpotAngle));
 				// "Attenuation " (normally between 0 and INF) can also be thought of as
 				// "Focus" (normally 0 and 1), which is why it's inverted and I hate Godot.
 				float attenuationAsFocus = 1f / spotLight.SpotAngleAttenuation;
 				float omniAttenuation = GetOmniAttenuation(distance, spotLight.SpotRange, spotLight.SpotAttenuation);
-				// The closest the dot product gets to 0 occurs at the edge of the cone. It approaches
-				// infinity as the angle lessens. If you think of it in terms of its reciprocal, though,
-				// it approaches 1.
-				float dot = Mathf.Max(playerDir.Normalized().Dot(lightEmissionDir), coneRad);
-				float reciprocalDot = Mathf.Max(0.0001f, (1f - dot) / (1f - coneRad));
+				// The dot product is capped at the cosine of the cone angle, reached at the edge of the
+				// cone, so (1 - dot) / (1 - coneCos) goes from 0 on the axis to 1 at the edge and beyond.
+				float dot = Mathf.Max(playerDir.Normalized().Dot(lightEmissionDir), coneCos);
+				float reciprocalDot = Mathf.Max(0.0001f, (1f - dot) / (1f - coneCos));
 				// This formula is straightforwardly copied from Godot.
 				float occlusion = omniAttenuation * (1f - Mathf.Pow(reciprocalDot, attenuationAsFocus));
 				if (occlusion > 0f && !IsShadowed(spotLight, distance))
