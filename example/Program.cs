@@ -137,10 +137,10 @@ public static class Game
 		var guard = Add(map, "entity_17_guard", new GuardChar { Position = new Vector3(-4, 0, -3), Freeze = true, CollisionLayer = GuardLayer, properties = new() { { "target", "p1" } } });
 		Add(guard, "Shape", new CollisionShape3D { Shape = new CylinderShape3D { Radius = 0.4f, Height = 1.8f }, Position = new Vector3(0, 0.9f, 0) });
 		guard.CharacterVisual = Add(guard, "CharacterVisual", new Node3D());
-		guard.Eyes = Add(guard.CharacterVisual, "Eyes", new PlayerWatcher { Position = new Vector3(0, 1.6f, 0), CollisionMask = PlayerLayer, VisiblePlayerRange = 8, BarelyVisiblePlayerRange = 4, InShadowPlayerRange = 1.5f });
+		guard.Eyes = Add(guard.CharacterVisual, "Eyes", new PlayerWatcher { Position = new Vector3(0, 1.2f, 0), CollisionMask = PlayerLayer, VisiblePlayerRange = 10, BarelyVisiblePlayerRange = 6, InShadowPlayerRange = 4 });
 		Add(guard.Eyes, "Sight", new CollisionShape3D { Shape = new SphereShape3D() });
 		Add(guard.Eyes, "EyeRay", new RayCast3D { TargetPosition = Vector3.Zero, CollisionMask = WorldLayer | PlayerLayer });
-		guard.EyeCast = Add(guard.CharacterVisual, "EyeCast", new RayCast3D { Position = new Vector3(0, 1.6f, 0), TargetPosition = Vector3.Forward });
+		guard.EyeCast = Add(guard.CharacterVisual, "EyeCast", new RayCast3D { Position = new Vector3(0, 1.2f, 0), TargetPosition = Vector3.Forward });
 		guard.GroundCast = Add(guard, "GroundCast", new RayCast3D { TargetPosition = Vector3.Down });
 		guard.NavAgent = Add(guard, "NavAgent", new NavigationAgent3D());
 		guard.Animator = Add(guard, "Animator", new AnimationPlayer());
@@ -152,7 +152,7 @@ public static class Game
 		guard.PowerOffAnimator.Add("power_off_guard", 1);
 		guard.AnimationSpeedToMovementSpeedRatios = new() { { "guard_skeleton|guardrelaxedwalk", 1 }, { "guard_skeleton|guardcombatwalk", 0.5f } };
 		guard.DebugLabel = Add(guard, "DebugLabel", new Label3D { Position = new Vector3(0, 2.2f, 0) });
-		var ears = Add(guard, "Ears", new Area3D { Position = new Vector3(0, 1.6f, 0), CollisionLayer = 0, CollisionMask = NoiseLayer });
+		var ears = Add(guard, "Ears", new Area3D { Position = new Vector3(0, 1.2f, 0), CollisionLayer = 0, CollisionMask = NoiseLayer });
 		Add(ears, "Shape", new CollisionShape3D { Shape = new SphereShape3D() });
 		ears.AreaEntered += guard.OnNoiseHeard;
 	}
@@ -236,7 +236,9 @@ public static class Game
 		return $"player at {player.GlobalPosition.ToString("F2")} velocity {player.Velocity.ToString("F2")}"
 			+ $"{(player.Crouched ? " crouched" : "")}{(player.IsOnFloor() ? " on floor" : " in air")}, {player.Visibility} ({player.ShadowRaycaster.ExposedBrightness:F2})\n"
 			+ $"hud:{(picker.Crosshair.Visible ? " +" : "")}{(picker.HoverGroup.Visible ? $" [{picker.HoverText.Text}]" : "")}"
-			+ $"{(picker.GuardToggleGroup.Visible ? " [switch off]" : "")}{(held != null ? $" holding {held.ItemDisplayName}" : "")}; {guards}";
+			+ $"{(picker.GuardToggleGroup.Visible ? " [switch off]" : "")}{(held != null ? $" holding {held.ItemDisplayName}" : "")}; {guards}; doors:"
+			+ string.Concat(scene.FindChildren("*door", "Door", true, false).Select(door => $" {door.Name}"))
+			+ string.Concat(scene.FindChildren("*", "FadeOnWall", true, false).Cast<FadeOnWall>().Select(paint => $"; paint at {paint.GlobalPosition.ToString("F1")} alpha {paint.Modulate.A:F2}"));
 	}
 
 	public static void Main()
