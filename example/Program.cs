@@ -51,7 +51,7 @@ public static class Game
 		return Add(parent, name, body);
 	}
 
-	static Properties Props(params string[] pairs)
+	public static Properties Props(params string[] pairs)
 	{
 		var properties = new Properties();
 		for (int i = 0; i < pairs.Length; i += 2)

@@ -53,11 +53,11 @@ public class ItemTests : HandTest
 
 		var can = Grab("paint_can");
 		Assert.Same(Get<Node3D>("ItemHolder"), can.GetParent());
-		Assert.Equal(Layer.MaskForOnly(Layer.FIRST_PERSON), Layers(can));
+		Assert.Equal(2u, Layers(can));
 
 		Hold("use_item", 1);
 		Assert.Equal(ItemThrowable.ThrowState.Flying, can.State);
-		Assert.Equal(Layer.MaskForOnly(Layer.WORLD), Layers(can));
+		Assert.Equal(1u, Layers(can));
 		Frames(10);
 		Assert.True(can.GlobalPosition.Z < -1.5f);
 		Assert.Equal(0.4f, can.GlobalPosition.X, 0.05f);
