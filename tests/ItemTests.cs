@@ -49,11 +49,15 @@ public class ItemTests : HandTest
 		Frames(2);
 		Assert.True(hover.Visible);
 		Assert.Equal("Paint can", Get<Label>("HoverText").Text);
-		Look(Mathf.Pi / 2);
 
-		var can = Grab("paint_can");
+		var can = Get<ItemThrowable>("paint_can");
+		var at = can.GlobalPosition;
+		Hold("grab", 1);
 		Assert.Same(Get<Node3D>("ItemHolder"), can.GetParent());
+		Assert.True(can.GlobalPosition.DistanceTo(at) < 0.2f);
 		Assert.Equal(2u, Layers(can));
+		Frames(30);
+		Look(Mathf.Pi / 2);
 
 		Hold("use_item", 1);
 		Assert.Equal(ItemThrowable.ThrowState.Flying, can.State);
