@@ -231,7 +231,7 @@ public static class Game
 		var player = (PlayerChar)scene.FindChild("Player", false);
 		var picker = player.EyePicker;
 		var held = picker.ItemHolder.GetChildren().OfType<ItemThrowable>().FirstOrDefault();
-		var guards = string.Join("; ", scene.FindChildren("*guard", "GuardChar", true, false).Cast<GuardChar>()
+		var guards = string.Join("; ", scene.FindChildren("*guard", "", true, false).OfType<GuardChar>()
 			.Select(guard => $"guard {guard.DebugLabel.Text} at {guard.GlobalPosition.ToString("F1")}"));
 		return $"player at {player.GlobalPosition.ToString("F2")} velocity {player.Velocity.ToString("F2")}"
 			+ $"{(player.Crouched ? " crouched" : "")}{(player.IsOnFloor() ? " on floor" : " in air")}, {player.Visibility} ({player.ShadowRaycaster.ExposedBrightness:F2})\n"

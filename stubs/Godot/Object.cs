@@ -125,9 +125,7 @@ public readonly struct Variant : IEquatable<Variant>
 
 	public static Variant From<T>(T from) => new(from);
 	public static implicit operator Variant(string from) => new(from);
-	public static implicit operator Variant(int from) => new(from);
 	public static implicit operator Variant(float from) => new(from);
-	public static implicit operator Variant(bool from) => new(from);
 	public static implicit operator Variant(Collections.Dictionary from) => new(from);
 
 	public T As<T>() => Obj is T value ? value : Obj == null ? default : (T)Convert.ChangeType(Obj, typeof(T));
