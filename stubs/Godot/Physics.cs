@@ -325,8 +325,8 @@ internal static class PhysicsServer
 		var start = box.GetCenter();
 		var center = start;
 		var others = Objects(body, body.CollisionMask, body, false)
-			.Select(other => other.Box() is Aabb otherBox && !box.Grow(-Tolerance).Intersects(otherBox) ? (other, Grow(otherBox, half)) : default)
-			.Where(other => other.Item1 != null).ToList();
+			.Where(other => other.Box() is Aabb otherBox && !box.Grow(-Tolerance).Intersects(otherBox))
+			.Select(other => (Body: other, Box: Grow(other.Box().Value, half))).ToList();
 		foreach (int axis in new[] { 1, 0, 2 })
 		{
 			var step = Vector3.Zero;
@@ -339,7 +339,7 @@ internal static class PhysicsServer
 			float nearest = 1;
 			foreach (var other in others)
 			{
-				if (Sweep(other.Item2, center, step) is float t && t < nearest)
+				if (Sweep(other.Box, center, step) is float t && t < nearest)
 				{
 					nearest = t;
 					hit = other;
@@ -365,16 +365,16 @@ internal static class PhysicsServer
 
 	internal static void Step(Node root, float delta)
 	{
-		var objects = root.Descendants().OfType<CollisionObject3D>().ToList();
-		foreach (var body in objects.OfType<RigidBody3D>().Where(body => !body.Freeze && body.IsInsideTree()))
+		var nodes = root.Descendants().ToList();
+		foreach (var body in nodes.OfType<RigidBody3D>().Where(body => !body.Freeze && body.IsInsideTree()))
 		{
 			body.Step(delta);
 		}
-		foreach (var area in objects.OfType<Area3D>().Where(area => area.IsInsideTree()))
+		foreach (var area in nodes.OfType<Area3D>().Where(area => area.IsInsideTree()))
 		{
 			area.Update();
 		}
-		foreach (var ray in root.Descendants().OfType<RayCast3D>().Where(ray => ray.Enabled && ray.IsInsideTree()))
+		foreach (var ray in nodes.OfType<RayCast3D>().Where(ray => ray.Enabled && ray.IsInsideTree()))
 		{
 			ray.ForceRaycastUpdate();
 		}
