@@ -149,7 +149,7 @@ public partial class GuardChar : RigidBody3D
 			}
 		}
 
-		if (Eyes.SeesPlayer && CurrentState() != GuardState.Arresting)
+		if (Eyes.SeesPlayer && CurrentState() != GuardState.Arresting && CurrentState() != GuardState.Chasing)
 		{
 			PushState(GuardState.Chasing);
 		}
@@ -238,7 +238,7 @@ public partial class GuardChar : RigidBody3D
 					return;
                 }
 
-				if (GlobalPosition.DistanceTo(Eyes.PlayerPosition) < 2.0f && NavAgent.IsNavigationFinished())
+				if (GlobalPosition.DistanceTo(Eyes.PlayerPosition) < 2.0f && NavAgent.IsNavigationFinished() && Eyes.TrackedPlayer != null)
 				{
 					PushState(GuardState.Arresting);
 					Eyes.TrackedPlayer.Arrest(GlobalPosition);

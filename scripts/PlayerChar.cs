@@ -201,7 +201,7 @@ public partial class PlayerChar : CharacterBody3D {
 
 		float hzSpeed = horzVelocity.Length();
 		if (hzSpeed < maxSpeed) {
-			float acceleration = Mathf.Max(Acceleration * maxSpeed * deltaF, maxSpeed - hzSpeed);
+			float acceleration = Mathf.Min(Acceleration * maxSpeed * deltaF, maxSpeed - hzSpeed);
 			velocity += acceleration * wishDir;
 		}
 

@@ -44,7 +44,12 @@ public partial class WorldLayoutShuffler : NavigationRegion3D{
 				map.QueueFree();
 			}
 		}
-		TrySpawnConnectors(rng, root, buckets);
+		if(root == null){
+			GD.PrintErr("no map has an empty rngbucket, so there is no root to lay out from");
+		}
+		else{
+			TrySpawnConnectors(rng, root, buckets);
+		}
 		BakeNavigationMesh();
 
 		foreach (var (_, arr) in buckets){
@@ -67,6 +72,7 @@ public partial class WorldLayoutShuffler : NavigationRegion3D{
 		if(root.properties.TryGetValue("max_connectors", out var max_connectors_a)){
 			var max_connectors = max_connectors_a.AsInt32();
 			var origins = root.GetParent().FindChildren("*RoomConnector", "", false, false);
+			var unplaced = origins.Duplicate();
 			Godot.Collections.Array<ConnectingRoomOrigin> forced = new();
 
 			foreach(ConnectingRoomOrigin origin in origins){
@@ -88,7 +94,7 @@ public partial class WorldLayoutShuffler : NavigationRegion3D{
 					break;
 				}
 
-				var roll = Mathf.Abs((int)rng.Randi());
+				var roll = (int)(rng.Randi() & int.MaxValue);
 				ConnectingRoomOrigin o;
 				if(forced.Count > 0){
 					var selection = roll % forced.Count;
@@ -105,13 +111,14 @@ public partial class WorldLayoutShuffler : NavigationRegion3D{
 						if(spawns.Count > 0){
 							bool spawned = false;
 							while(!spawned){
-								var selection = Mathf.Abs((int)rng.Randi()) % spawns.Count;
+								var selection = (int)(rng.Randi() & int.MaxValue) % spawns.Count;
 								var spawn = spawns[selection];
 								spawns.RemoveAt(selection);
 								spawn.GetParent<Node3D>().GlobalTransform = o.GlobalTransform;
 
 								TrySpawnConnectors(rng, spawn, buckets);
 								spawned = true;
+								unplaced.Remove(o);
 							}
 							if(!spawned){
 								GD.PrintErr("could not fit any room from bucket ", bucket_name);
@@ -135,7 +142,7 @@ public partial class WorldLayoutShuffler : NavigationRegion3D{
 
 			var replacers = root.GetParent().FindChildren("*RoomConnectorReplacer", "", false, false);
 			var used_replacers = new Godot.Collections.Array<Node>();
-			foreach(var origin in origins){
+			foreach(var origin in unplaced){
 				if(((ConnectingRoomOrigin)origin)
 					.properties.TryGetValue("targetname", out var targetname)){
 					var targetname_s = targetname.AsString();

@@ -87,6 +87,8 @@ public class MovingTests : GameTest
 	[Fact]
 	public void WalkSprintCrouchAndJump()
 	{
+		Hold("move_back", 1);
+		Assert.True(Player.Velocity.Length() < Player.Speed / 2);
 		Hold("move_back", 60);
 		AssertSpeed(Player.Speed);
 		Input.ActionPress("sprint");
@@ -205,7 +207,7 @@ public class NoiseTests : GameTest
 		Frames(1);
 		Assert.Equal("ScanningOddity", Guard.DebugLabel.Text);
 
-		Hold("move_back", 24);
+		Hold("move_back", 28);
 		Assert.Equal(2, stepper.GetChildren().OfType<Noise>().Count());
 		Frames(1);
 		Assert.Equal("MovingToOddity", Guard.DebugLabel.Text);
@@ -229,6 +231,21 @@ public class PatrolChaseArrestTests : GameTest
 		Assert.True(Guard.GlobalPosition.X > -2);
 
 		var scene = Tree.CurrentScene;
+		Player.GlobalPosition = Guard.GlobalPosition + Guard.GazeDirection() * 3 + new Vector3(0, 0.95f, 0);
+		Frames(10);
+		Assert.Equal("Chasing", Guard.DebugLabel.Text);
+		// The player gets away: the guard runs to where it last saw them and gives up after ten seconds.
+		Player.GlobalPosition = new Vector3(-5, 0.95f, 8);
+		Frames(1);
+		Player.GlobalPosition = new Vector3(0, 0.95f, 60);
+		while (Guard.Eyes.TimeSincePlayerSeen <= 10)
+		{
+			Frames(1);
+		}
+		Frames(1);
+		Assert.NotEqual("Chasing", Guard.DebugLabel.Text);
+
+		Player.Velocity = Vector3.Zero;
 		Player.GlobalPosition = Guard.GlobalPosition + Guard.GazeDirection() * 3 + new Vector3(0, 0.95f, 0);
 		Frames(10);
 		Assert.Equal("Chasing", Guard.DebugLabel.Text);

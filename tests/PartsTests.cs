@@ -66,6 +66,9 @@ public class ErrorPathTests
 		{
 			maps[^1].AddChild(new ConnectingRoomOrigin { Name = "entity_RoomConnector", properties = properties });
 		}
+		var replacer = new Node3D { Name = "entity_RoomConnectorReplacer" };
+		replacer.Set("properties", Game.Props("target", "c"));
+		maps[^1].AddChild(replacer);
 		return (Errors(() =>
 		{
 			shuffler.Layout();
@@ -86,11 +89,13 @@ public class ErrorPathTests
 		Assert.True(maps[1].IsInsideTree());
 
 		var rooms = Game.Props("rngbucket", "rooms");
-		(errors, _) = Layout(new[] { rooms, Game.Props("rngbucket", "", "max_connectors", "1") }, Game.Props("spawn_from_rngbucket", "roms", "forced_connector", "true"));
+		(errors, maps) = Layout(new[] { rooms, Game.Props("rngbucket", "", "max_connectors", "1") }, Game.Props("targetname", "c", "spawn_from_rngbucket", "roms", "forced_connector", "true"));
 		Assert.Contains("no rooms for bucket roms, typo?", errors);
+		Assert.NotNull(maps[1].FindChild("entity_RoomConnectorReplacer", false, false));
 
-		(errors, _) = Layout(new[] { rooms, Game.Props("rngbucket", "", "max_connectors", "0") }, Game.Props("spawn_from_rngbucket", "rooms", "forced_connector", "true"));
+		(errors, maps) = Layout(new[] { rooms, Game.Props("rngbucket", "", "max_connectors", "0") }, Game.Props("targetname", "c", "spawn_from_rngbucket", "rooms", "forced_connector", "true"));
 		Assert.Contains("(1 needed), max_connectors (0) is too low", errors);
+		Assert.NotNull(maps[1].FindChild("entity_RoomConnectorReplacer", false, false));
 	}
 
 	[Fact]

@@ -6,7 +6,15 @@ using System.Linq;
 
 namespace Godot.Collections;
 
-public class Array<T> : List<T> { }
+public class Array<T> : List<T>
+{
+	public Array<T> Duplicate()
+	{
+		var copy = new Array<T>();
+		copy.AddRange(this);
+		return copy;
+	}
+}
 
 public class Dictionary : System.Collections.Generic.Dictionary<Variant, Variant> { }
 
