@@ -31,7 +31,6 @@ public abstract class HandTest : GameTest
 		Hold("use_item", 1);
 		return item;
 	}
-
 }
 
 public class ItemTests : HandTest

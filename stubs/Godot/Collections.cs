@@ -8,12 +8,11 @@ namespace Godot.Collections;
 
 public class Array<T> : List<T>
 {
-	public Array<T> Duplicate()
-	{
-		var copy = new Array<T>();
-		copy.AddRange(this);
-		return copy;
-	}
+	public Array() { }
+
+	public Array(IEnumerable<T> collection) : base(collection) { }
+
+	public Array<T> Duplicate() => new(this);
 }
 
 public class Dictionary : System.Collections.Generic.Dictionary<Variant, Variant> { }

@@ -36,12 +36,7 @@ public partial class Node : GodotObject
 	public Viewport GetViewport() => tree?.Root;
 	public bool IsInsideTree() => tree != null;
 
-	public Array<Node> GetChildren()
-	{
-		var result = new Array<Node>();
-		result.AddRange(children);
-		return result;
-	}
+	public Array<Node> GetChildren() => new(children);
 
 	public void AddChild(Node node)
 	{
@@ -218,12 +213,7 @@ public class SceneTree : GodotObject
 		Quitting = true;
 	}
 
-	public Array<Node> GetNodesInGroup(StringName group)
-	{
-		var result = new Array<Node>();
-		result.AddRange(Root.Descendants().Where(node => node.IsInGroup(group)));
-		return result;
-	}
+	public Array<Node> GetNodesInGroup(StringName group) => new(Root.Descendants().Where(node => node.IsInGroup(group)));
 
 	private IEnumerable<Node> Processing() => Root.Descendants().Where(node => node.IsInsideTree() && node.CanProcess());
 
