@@ -8,7 +8,6 @@ using Godot;
 
 namespace Roguethief;
 
-[ScriptPathAttribute("res://scripts/BoneFollower.cs")]
 public partial class BoneFollower : Node3D
 {
 

@@ -6,7 +6,6 @@ using Godot;
 
 namespace Roguethief;
 
-[ScriptPathAttribute("res://scripts/CameraLeaner.cs")]
 public partial class CameraLeaner : Node3D
 {
 	[Export] public Node3D ItemHolder;

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 
 namespace Roguethief;
 
-[ScriptPathAttribute("res://scripts/ConnectingRoomOrigin.cs")]
 public partial class ConnectingRoomOrigin : Node3D
 {
 	[Export] public Godot.Collections.Dictionary properties;

@@ -5,7 +5,6 @@ using Godot;
 
 namespace Roguethief;
 
-[ScriptPathAttribute("res://scripts/DiamondReceiver.cs")]
 public partial class DiamondReceiver : Area3D
 {
 	[Signal]

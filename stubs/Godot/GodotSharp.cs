@@ -11,7 +11,6 @@ global using Mathf = GodotSharp::Godot.Mathf;
 global using PropertyHint = GodotSharp::Godot.PropertyHint;
 global using Quaternion = GodotSharp::Godot.Quaternion;
 global using Rid = GodotSharp::Godot.Rid;
-global using ScriptPathAttribute = GodotSharp::Godot.ScriptPathAttribute;
 global using SignalAttribute = GodotSharp::Godot.SignalAttribute;
 global using ToolAttribute = GodotSharp::Godot.ToolAttribute;
 global using Transform3D = GodotSharp::Godot.Transform3D;
