@@ -69,7 +69,7 @@ public partial class EyePicker : Node3D
                     this.heldItem = item;
                     this.pullingItemBack = true;
                     Util.SetVisualInstanceLayerMasks(
-                        item, Layer.MaskForOnly(2));
+                        item, Layer.MaskForOnly(Layer.FIRST_PERSON));
                 }
             }
 

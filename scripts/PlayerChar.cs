@@ -179,7 +179,7 @@ public partial class PlayerChar : CharacterBody3D {
 		// Handle Jump.
 		Vector3 velocity = Velocity;
 		if (!IsOnFloor()) {
-			velocity.Y -= gravity * (float)delta;
+			velocity.Y -= gravity * deltaF;
 		}
 		if (!arrested && Input.IsActionJustPressed("jump") && Grounded()) {
 			velocity.Y = JumpVelocity;

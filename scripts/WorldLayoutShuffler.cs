@@ -9,7 +9,7 @@ public partial class WorldLayoutShuffler : NavigationRegion3D{
 
     public void Layout(){
 		var rng = new RandomNumberGenerator();
-		Worldspawn? root = null;
+		Worldspawn root = null;
 		Godot.Collections.Array<Worldspawn> bag = new();
 		Godot.Collections.Dictionary<string,Godot.Collections.Array<Worldspawn>> buckets = new();
 		foreach (var map in GetChildren()){
