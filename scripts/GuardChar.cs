@@ -125,10 +125,10 @@ public partial class GuardChar : RigidBody3D
 		}
 
 		// Put this after checking for turning, to make sure that turning happens in relaxed mode
-		bool readyForRelaxed = (!idle) | isTurning;
+		bool walking = (!idle) | isTurning;
 		if (relaxed)
 		{
-			if (readyForRelaxed)
+			if (walking)
 			{
 				PlayAnimation("guard_skeleton|guardrelaxedwalk");
 			}
@@ -139,7 +139,7 @@ public partial class GuardChar : RigidBody3D
 		}
 		else
 		{
-			if (readyForRelaxed)
+			if (walking)
 			{
 				PlayAnimation("guard_skeleton|guardcombatwalk");
 			}
@@ -315,9 +315,9 @@ public partial class GuardChar : RigidBody3D
 			return;
 		}
 
-		var navServer = NavAgent.GetNavigationMap();
+		var navMap = NavAgent.GetNavigationMap();
 		// Whoops, I don't understand how the projection works for this spherical navigation thing
-		GroundCast.GlobalPosition = NavigationServer3D.MapGetClosestPoint(navServer, GlobalPosition) + new Vector3(0, 0.5f, 0);
+		GroundCast.GlobalPosition = NavigationServer3D.MapGetClosestPoint(navMap, GlobalPosition) + new Vector3(0, 0.5f, 0);
 
         if (dead)
 		{
@@ -345,7 +345,7 @@ public partial class GuardChar : RigidBody3D
 					break;
 				}
 
-				after = NavigationServer3D.MapGetClosestPoint(navServer, forwardTarget + straightDirection * probeDistance);
+				after = NavigationServer3D.MapGetClosestPoint(navMap, forwardTarget + straightDirection * probeDistance);
 				if ((after - before).Length() > desiredDistance * 0.5)
 				{
 					break;

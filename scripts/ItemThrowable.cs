@@ -41,7 +41,7 @@ public partial class ItemThrowable : RigidBody3D
 		if (State == ThrowState.ReadyToThrow && Input.IsActionJustPressed("use_item"))
 		{
 			// Sign of the parent's local X picks which side the 0.02 rad yaw nudge below goes.
-			float forwardSign = Mathf.Sign(GetParentNode3D().Position.X);
+			float sideSign = Mathf.Sign(GetParentNode3D().Position.X);
 			// The global pose is captured before reparenting, because RemoveChild/AddChild would
 			// otherwise change it.
 			Vector3 initGlobalPos = GlobalPosition;
@@ -61,7 +61,7 @@ public partial class ItemThrowable : RigidBody3D
 			// The pitch is raised 0.2 rad and clamped to ±π/2, so a pitch of 1.5 becomes π/2.
 			float cappedXRot = Mathf.Clamp(pickerRot.X + 0.2f, -Mathf.Pi / 2, Mathf.Pi / 2);
 			Quaternion xAdjust = new Quaternion(Vector3.Right, cappedXRot);
-			Quaternion yAdjust = new Quaternion(Vector3.Up, pickerRot.Y + 0.02f * forwardSign);
+			Quaternion yAdjust = new Quaternion(Vector3.Up, pickerRot.Y + 0.02f * sideSign);
 			// Yaw is applied after pitch, giving a 15-unit impulse along the aimed forward.
 			throwImpulse = yAdjust * xAdjust * Vector3.Forward * 15;
 			State = ThrowState.Flying;
